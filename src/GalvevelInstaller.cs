@@ -144,7 +144,7 @@ internal static class GalvevelInstaller
         string name=Path.GetFileName(path);
         if (!name.StartsWith("galvevel.",StringComparison.OrdinalIgnoreCase)) return "";
         int dash=name.LastIndexOf('_');
-        return dash<0?"":name.Substring(5,dash-5);
+        return dash<0?"":name.Substring(9,dash-9);
     }
     internal static Dictionary<string, byte[]> Payload()
     {
