@@ -90,7 +90,7 @@ internal static class GalvevelInstaller
             AddLicenseButton();
             // Any failure, including a rollback, is reported in a notice. After a successful
             // install the completion notice closes the window.
-            var install=ActionButton("Install", true); install.SetBounds(682,696,160,43); install.Click+=delegate{try{var groups=new HashSet<int>(modules.CheckedIndices.Cast<int>()); ShowCompletion(Install(folder.Text,brs.Checked,groups));}catch(Exception ex){ShowNotice("Installation could not finish", ex.Message,"Close",DialogResult.Cancel);}}; Controls.Add(install);
+            var install=ActionButton("Install", true); install.SetBounds(682,696,160,43); install.Click+=delegate{try{ShowCompletion(Install(folder.Text,brs.Checked,new HashSet<int>(modules.CheckedIndices.Cast<int>())));}catch(Exception ex){ShowNotice("Installation could not finish", ex.Message,"Close",DialogResult.Cancel);}}; Controls.Add(install);
             modules.SelectedIndexChanged+=delegate{int selected=modules.SelectedIndex; description.Text=selected<0?"Select a mod to see what it does.":Descriptions[selected]; preview.Visible=selected==PetGifts||selected==ClanRewards||selected==CrewBooks;};
             preview.Click+=delegate{switch(modules.SelectedIndex){case PetGifts:ShowRewardPreview(PetGifts,"pet-gifts");break;case ClanRewards:ShowRewardPreview(ClanRewards,"clan-rewards");break;case CrewBooks:ShowRewardPreview(CrewBooks,"crew-books");break;}};
         }
