@@ -163,8 +163,8 @@ internal static class GalvevelInstaller
         if (module == "rewards") return groups.Contains(PetGifts) || groups.Contains(ClanRewards);
         if (module == "aim_profile" || module == "stock_reticle") return false;
         if (module == "net.openwg.gameface_1.2.2") module="net.openwg.gameface"; if(name.Contains("/post_battle/")) module="post_battle";
-        // Group indices match Labels and the list's checked indices. Groups 11 and 12 are empty
-        // because those two modules install through the shared rewards files.
+        // Group indices match Labels and the list's checked indices. The PetGifts and ClanRewards
+        // groups are empty because those two modules install through the shared rewards files.
         for (int i=0;i<Groups.Length;i++) if (Groups[i].Contains(module)) return groups.Contains(i); return false;
     }
     internal static string SafePath(string root, string relative)
